@@ -80,7 +80,7 @@ namespace Installer.Helpers
                 {
                     // No command line and no log file path are given, so the uninstall runs with
                     // an empty context.
-                    InstallContext installContext = new InstallContext(null, null);
+                    InstallContext installContext = new InstallContext();
 
                     serviceInstaller.ServiceName = serviceName;
                     serviceInstaller.Context = installContext;

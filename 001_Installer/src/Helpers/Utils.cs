@@ -1,0 +1,18 @@
+using Microsoft.Win32;
+
+namespace Installer.Helpers
+{
+    public static class Utils
+    {
+        /// <summary>
+        /// Deletes the key with everything under it; a missing key is a no-op.
+        /// </summary>
+        public static void DeleteRegKeyTreeIfExists(RegistryRoot root, string subKeyPath)
+        {
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey((RegistryHive)root, RegistryView.Default))
+            {
+                baseKey.DeleteSubKeyTree(subKeyPath, false);
+            }
+        }
+    }
+}
