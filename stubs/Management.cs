@@ -23,7 +23,7 @@ namespace System.Management
 
     public class ManagementClass
     {
-        private const string InterfacesKey = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces";
+        internal const string InterfacesKey = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces";
 
         public ManagementClass(string path)
         {
@@ -40,7 +40,7 @@ namespace System.Management
                     {
                         if (key.GetValue("MACAddress") != null)
                         {
-                            adapters.Add(new ManagementObject(key));
+                            adapters.Add(new ManagementObject(key, settingID));
                         }
                     }
                 }
@@ -51,13 +51,13 @@ namespace System.Management
 
     public class ManagementObject : ManagementBaseObject
     {
-        private readonly string keyName;
+        private readonly string keyPath;
 
-        internal ManagementObject(RegistryKey key)
+        internal ManagementObject(RegistryKey key, string settingID)
         {
-            keyName = key.Name;
+            keyPath = ManagementClass.InterfacesKey + @"\" + settingID;
             this["MACAddress"] = key.GetValue("MACAddress");
-            this["SettingID"] = keyName.Substring(keyName.LastIndexOf('\\') + 1);
+            this["SettingID"] = settingID;
             this["IPEnabled"] = true;
             this["DHCPEnabled"] = (int)key.GetValue("EnableDHCP", 1) != 0;
             this["IPAddress"] = key.GetValue("IPAddress");
@@ -77,22 +77,25 @@ namespace System.Management
         /// </summary>
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
         {
-            switch (methodName)
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath, true))
             {
-                case "EnableStatic":
-                    Registry.SetValue(keyName, "IPAddress", inParameters["IPAddress"]);
-                    Registry.SetValue(keyName, "SubnetMask", inParameters["SubnetMask"]);
-                    Registry.SetValue(keyName, "EnableDHCP", 0);
-                    break;
-                case "SetGateways":
-                    Registry.SetValue(keyName, "DefaultGateway", inParameters["DefaultIPGateway"]);
-                    Registry.SetValue(keyName, "DefaultGatewayMetric", Array.ConvertAll((ushort[])inParameters["GatewayCostMetric"], metric => metric.ToString()));
-                    break;
-                case "SetDNSServerSearchOrder":
-                    Registry.SetValue(keyName, "NameServer", string.Join(",", (string[])inParameters["DNSServerSearchOrder"] ?? new string[0]));
-                    break;
-                default:
-                    throw new NotSupportedException(methodName);
+                switch (methodName)
+                {
+                    case "EnableStatic":
+                        key.SetValue("IPAddress", inParameters["IPAddress"]);
+                        key.SetValue("SubnetMask", inParameters["SubnetMask"]);
+                        key.SetValue("EnableDHCP", 0);
+                        break;
+                    case "SetGateways":
+                        key.SetValue("DefaultGateway", inParameters["DefaultIPGateway"]);
+                        key.SetValue("DefaultGatewayMetric", Array.ConvertAll((ushort[])inParameters["GatewayCostMetric"], metric => metric.ToString()));
+                        break;
+                    case "SetDNSServerSearchOrder":
+                        key.SetValue("NameServer", string.Join(",", (string[])inParameters["DNSServerSearchOrder"] ?? new string[0]));
+                        break;
+                    default:
+                        throw new NotSupportedException(methodName);
+                }
             }
             ManagementBaseObject outParameters = new ManagementBaseObject();
             outParameters["ReturnValue"] = 0u;
