@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Management;
 using System.Reflection;
 using log4net;
@@ -91,26 +92,27 @@ namespace Installer.Structs
                 return;
             }
 
-            // Each address is applied by its own EnableStatic call with a one-element array, so
-            // every call replaces the adapter's static address list rather than adding to it; with
-            // several entries only the last pair is likely to remain.
-            for (int i = 0; IPAddress != null && i < IPAddress.Length; i++)
+            // IPSubnet is paired with IPAddress by index. If it is null or shorter, the addresses
+            // stop at the first one without a mask, and the pairs before it are still applied.
+            string[] addresses = IPAddress ?? new string[0];
+            string[] subnets = (IPSubnet ?? new string[0]).Take(addresses.Length).ToArray();
+            if(subnets.Length < addresses.Length)
             {
-                ManagementBaseObject configParams = adapter.GetMethodParameters("EnableStatic");
-                configParams["IPAddress"] = new string[] { IPAddress[i] };
-                // IPSubnet is paired with IPAddress by index. If it is null or shorter, the loop
-                // stops at the first address without a mask, after the earlier pairs have already
-                // been applied.
-                if(IPSubnet == null || i >= IPSubnet.Length)
-                {
-                    log.Info("IPSubnet shorter than IPAddress. Abort.");
-                    return;
-                }
-                var subnet = IPSubnet[i];
-                configParams["SubnetMask"] = new string[] { subnet };
-                ManagementBaseObject enableStaticReturn = adapter.InvokeMethod("EnableStatic", configParams, null);
-                log.Info(String.Format("EnableStatic: IPAddress={0}, SubnetMask={1}, Return={2}", IPAddress[i], IPSubnet[i], enableStaticReturn["ReturnValue"]));
+                log.Info("IPSubnet shorter than IPAddress. Abort.");
+                addresses = addresses.Take(subnets.Length).ToArray();
             }
+            if(addresses.Length == 0)
+            {
+                return;
+            }
+            // All pairs go into one EnableStatic call, since each call replaces the adapter's
+            // whole static address list.
+            ManagementBaseObject configParams = adapter.GetMethodParameters("EnableStatic");
+            configParams["IPAddress"] = addresses;
+            configParams["SubnetMask"] = subnets;
+            ManagementBaseObject enableStaticReturn = adapter.InvokeMethod("EnableStatic", configParams, null);
+            log.Info(String.Format("EnableStatic: IPAddress={0}, SubnetMask={1}, Return={2}",
+                String.Join(",", addresses), String.Join(",", subnets), enableStaticReturn["ReturnValue"]));
         }
 
         public void SetGateways(ManagementObject adapter)
@@ -130,24 +132,26 @@ namespace Installer.Structs
                 log.Info("IP Gateway is not set. Do nothing.");
                 return;
             }
-            // As with EnableStatic, each SetGateways call passes a single gateway, so later calls
-            // replace earlier ones rather than building a list.
+            // All gateways go into one SetGateways call, since each call replaces the adapter's
+            // whole gateway list.
+            ushort[] gatewayCostMetrics = new ushort[DefaultIPGateway.Length];
             for (int i = 0; i < DefaultIPGateway.Length; i++)
             {
-                ManagementBaseObject setGatewaysParams = adapter.GetMethodParameters("SetGateways");
-                setGatewaysParams["DefaultIPGateway"] = new string[] { DefaultIPGateway[i] };
                 // A metric that is missing or zero falls back to 1. For example, gateways [a, b]
-                // with metrics [0] are sent as (a, 1) and then (b, 1).
+                // with metrics [0] are sent with the metrics [1, 1].
                 ushort gatewayCostMetric = 1;
                 if(GatewayCostMetric != null && i < GatewayCostMetric.Length && GatewayCostMetric[i] > 0)
                 {
                     gatewayCostMetric = GatewayCostMetric[i];
                 }
-                setGatewaysParams["GatewayCostMetric"] = new ushort[] { gatewayCostMetric };
-                ManagementBaseObject setGatewaysReturn = adapter.InvokeMethod("SetGateways", setGatewaysParams, null);
-                log.Info(String.Format("SetGateways: DefaultIPGateway={0}, GatewayCostMetric={1}, Return={2}",
-                    DefaultIPGateway[i], gatewayCostMetric, setGatewaysReturn["ReturnValue"]));
+                gatewayCostMetrics[i] = gatewayCostMetric;
             }
+            ManagementBaseObject setGatewaysParams = adapter.GetMethodParameters("SetGateways");
+            setGatewaysParams["DefaultIPGateway"] = DefaultIPGateway;
+            setGatewaysParams["GatewayCostMetric"] = gatewayCostMetrics;
+            ManagementBaseObject setGatewaysReturn = adapter.InvokeMethod("SetGateways", setGatewaysParams, null);
+            log.Info(String.Format("SetGateways: DefaultIPGateway={0}, GatewayCostMetric={1}, Return={2}",
+                String.Join(",", DefaultIPGateway), String.Join(",", gatewayCostMetrics), setGatewaysReturn["ReturnValue"]));
         }
 
         public void SetDNSServerSearchOrder(ManagementObject adapter)
