@@ -35,6 +35,7 @@ namespace Tests
         [Theory]
         [InlineData("", "Preinstall")]
         [InlineData("ReallySuppress", "/manual Preinstall")]
+        [InlineData("r", "/manual Preinstall")]
         public void InstallRunsPreinstall(string reboot, string action)
         {
             Create(AppDomain.CurrentDomain.BaseDirectory, reboot).Install(new Hashtable());
@@ -68,6 +69,21 @@ namespace Tests
 
                 Exception ex = Assert.Throws<Exception>(() => Create(folder, "").Install(new Hashtable()));
                 Assert.Contains(Path.Combine(folder, "NorvoVo.log"), ex.Message);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void MissingHelperThrows()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            try
+            {
+                Assert.Throws<Exception>(() => Create(folder, "").Install(new Hashtable()));
             }
             finally
             {

@@ -56,9 +56,10 @@ namespace Installer
             LogIt(string.Format("reboot={0}", Context.Parameters["reboot"]));
 
             var action = "Preinstall";
-            // Ordinal, case-sensitive match: only the exact value "ReallySuppress" adds "/manual",
-            // asking the helper not to reboot.
-            if (string.Compare(Context.Parameters["reboot"], "ReallySuppress", StringComparison.Ordinal) == 0)
+            // "ReallySuppress" or its short form "R", in any letter case, adds "/manual", asking the
+            // helper not to reboot.
+            var reboot = Context.Parameters["reboot"];
+            if (string.Compare(reboot, "ReallySuppress", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(reboot, "R", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 action = "/manual " + action;
             }
@@ -78,10 +79,9 @@ namespace Installer
             LogIt("Do action = " + action);
             var result = RunProcess(InstallerPath, action);
             LogIt(string.Format("Do action = {0} result = {1}", action, result.ToString()));
-            // Exit code 1 means the helper failed and 2 means the driver is already current; both
-            // throw so setup stops. Any other code, including -1 from a failed launch, lets setup
-            // continue.
-            if (result == 1)
+            // Exit code 1 means the helper failed, -1 that it could not be launched, and 2 that the
+            // driver is already current; all throw so setup stops.
+            if (result == 1 || result == -1)
             {
                 throw new Exception(string.Format("{0} failed. Please refer to {1} for the error detail.", action, LogPath));
             }
@@ -114,8 +114,7 @@ namespace Installer
             }
             catch (Exception ex)
             {
-                // A launch error is logged and reported as -1, which doAction does not treat as a
-                // failure.
+                // A launch error is logged and reported as -1, which doAction treats as a failure.
                 LogIt("Run Process Error: " + ex.ToString());
                 return -1;
             }
