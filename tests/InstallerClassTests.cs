@@ -4,6 +4,7 @@ using System.Configuration.Install;
 using System.IO;
 using Installer;
 using Installer.Helpers;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
@@ -21,7 +22,7 @@ namespace Tests
 
         public void Dispose()
         {
-            Utils.DeleteRegKeyTreeIfExists(RegistryRoot.LocalMachine, ProgramTests.ServiceKey);
+            Utils.DeleteRegKeyTreeIfExists(RegistryHive.LocalMachine, ProgramTests.ServiceKey);
         }
 
         private static InstallerClass Create(string folder, string reboot)

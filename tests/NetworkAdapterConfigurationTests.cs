@@ -3,6 +3,7 @@ using System.Linq;
 using System.Management;
 using Installer;
 using Installer.Helpers;
+using Microsoft.Win32;
 using Installer.Structs;
 using Xunit;
 
@@ -16,19 +17,19 @@ namespace Tests
 
         public NetworkAdapterConfigurationTests()
         {
-            RegistryArbiter.SetKeyValue(RegistryRoot.LocalMachine, InterfaceKey, "MACAddress", MACAddress);
+            RegistryArbiter.SetKeyValue(RegistryHive.LocalMachine, InterfaceKey, "MACAddress", MACAddress);
             adapter = new ManagementClass("Win32_NetworkAdapterConfiguration").GetInstances().Cast<ManagementObject>()
                 .Single(a => (string)a["SettingID"] == "{test-adapter}");
         }
 
         public void Dispose()
         {
-            Utils.DeleteRegKeyTreeIfExists(RegistryRoot.LocalMachine, InterfaceKey);
+            Utils.DeleteRegKeyTreeIfExists(RegistryHive.LocalMachine, InterfaceKey);
         }
 
         internal static object Value(string valueName)
         {
-            return RegistryArbiter.GetKeyValue(RegistryRoot.LocalMachine, InterfaceKey, valueName);
+            return RegistryArbiter.GetKeyValue(RegistryHive.LocalMachine, InterfaceKey, valueName);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.ServiceProcess;
 using Installer;
 using Installer.Helpers;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
@@ -24,8 +25,8 @@ namespace Tests
 
         public void Dispose()
         {
-            Utils.DeleteRegKeyTreeIfExists(RegistryRoot.LocalMachine, ServiceKey);
-            Utils.DeleteRegKeyTreeIfExists(RegistryRoot.LocalMachine, NetworkAdapterConfigurationTests.InterfaceKey);
+            Utils.DeleteRegKeyTreeIfExists(RegistryHive.LocalMachine, ServiceKey);
+            Utils.DeleteRegKeyTreeIfExists(RegistryHive.LocalMachine, NetworkAdapterConfigurationTests.InterfaceKey);
         }
 
         private static int Run(string arguments)
@@ -41,7 +42,7 @@ namespace Tests
         [Fact]
         public void PreinstallStartsTheServiceAndReappliesAStaticAdapter()
         {
-            void Set(string valueName, object value) => RegistryArbiter.SetKeyValue(RegistryRoot.LocalMachine, NetworkAdapterConfigurationTests.InterfaceKey, valueName, value);
+            void Set(string valueName, object value) => RegistryArbiter.SetKeyValue(RegistryHive.LocalMachine, NetworkAdapterConfigurationTests.InterfaceKey, valueName, value);
             Set("MACAddress", NetworkAdapterConfigurationTests.MACAddress);
             Set("EnableDHCP", 0);
             Set("IPAddress", new[] { "192.0.2.10", "192.0.2.11" });
@@ -79,7 +80,7 @@ namespace Tests
             Assert.Equal(0, Run("Uninstall"));
 
             Assert.False(ServiceHelper.IsServiceExist(ServiceName));
-            Assert.False(RegistryArbiter.SubKeyExists(RegistryRoot.LocalMachine, ServiceKey));
+            Assert.False(RegistryArbiter.SubKeyExists(RegistryHive.LocalMachine, ServiceKey));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.ServiceProcess;
 using Installer;
 using Installer.Helpers;
+using Microsoft.Win32;
 using Xunit;
 
 // The tests share the registry and NorvoVo.log.
@@ -24,15 +25,15 @@ namespace Tests
                 ServiceHelper.StartService(ServiceName);
                 Assert.Equal(ServiceControllerStatus.Running, new ServiceController(ServiceName).Status);
                 ServiceHelper.ChangeServiceExePath(ServiceName, "/opt/test/b.exe");
-                Assert.Equal("/opt/test/b.exe", RegistryArbiter.GetKeyValue(RegistryRoot.LocalMachine, ServiceKey, "ImagePath"));
+                Assert.Equal("/opt/test/b.exe", RegistryArbiter.GetKeyValue(RegistryHive.LocalMachine, ServiceKey, "ImagePath"));
                 ServiceHelper.StopService(ServiceName);
                 Assert.Equal(ServiceControllerStatus.Stopped, new ServiceController(ServiceName).Status);
                 ServiceHelper.UninstallServiceIfExist(ServiceName);
-                Assert.False(RegistryArbiter.SubKeyExists(RegistryRoot.LocalMachine, ServiceKey));
+                Assert.False(RegistryArbiter.SubKeyExists(RegistryHive.LocalMachine, ServiceKey));
             }
             finally
             {
-                Utils.DeleteRegKeyTreeIfExists(RegistryRoot.LocalMachine, ServiceKey);
+                Utils.DeleteRegKeyTreeIfExists(RegistryHive.LocalMachine, ServiceKey);
             }
         }
 
@@ -44,7 +45,7 @@ namespace Tests
             Assert.Throws<InvalidOperationException>(() => ServiceHelper.StartService(ServiceName));
             ServiceHelper.UninstallServiceIfExist(ServiceName);
             ServiceHelper.ChangeServiceExePath(ServiceName, "/opt/test/b.exe");
-            Assert.False(RegistryArbiter.SubKeyExists(RegistryRoot.LocalMachine, ServiceKey));
+            Assert.False(RegistryArbiter.SubKeyExists(RegistryHive.LocalMachine, ServiceKey));
         }
     }
 }

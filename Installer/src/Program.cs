@@ -10,6 +10,7 @@ using Installer.Helpers;
 using Installer.Structs;
 using log4net;
 using log4net.Config;
+using Microsoft.Win32;
 
 namespace Installer
 {
@@ -93,7 +94,7 @@ namespace Installer
                 }
                 else
                 {
-                    string imagePath = (string)RegistryArbiter.GetKeyValue(RegistryRoot.LocalMachine, @"SYSTEM\CurrentControlSet\Services\" + ServiceName, "ImagePath");
+                    string imagePath = (string)RegistryArbiter.GetKeyValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Services\" + ServiceName, "ImagePath");
                     if (exePath.Equals(imagePath?.Trim('"'), StringComparison.OrdinalIgnoreCase))
                     {
                         throw new VersionEqualOrGreaterException("The service already runs " + exePath);

@@ -2,19 +2,14 @@ using Microsoft.Win32;
 
 namespace Installer
 {
-    public enum RegistryRoot
-    {
-        LocalMachine = (int)RegistryHive.LocalMachine
-    }
-
     /// <summary>
     /// Reads and writes values of registry keys under a root.
     /// </summary>
     public static class RegistryArbiter
     {
-        public static bool SubKeyExists(RegistryRoot root, string subKeyPath)
+        public static bool SubKeyExists(RegistryHive root, string subKeyPath)
         {
-            using (RegistryKey baseKey = RegistryKey.OpenBaseKey((RegistryHive)root, RegistryView.Default))
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(root, RegistryView.Default))
             using (RegistryKey subKey = baseKey.OpenSubKey(subKeyPath))
             {
                 return subKey != null;
@@ -24,9 +19,9 @@ namespace Installer
         /// <summary>
         /// Returns null when the key or the value does not exist.
         /// </summary>
-        public static object GetKeyValue(RegistryRoot root, string subKeyPath, string valueName)
+        public static object GetKeyValue(RegistryHive root, string subKeyPath, string valueName)
         {
-            using (RegistryKey baseKey = RegistryKey.OpenBaseKey((RegistryHive)root, RegistryView.Default))
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(root, RegistryView.Default))
             using (RegistryKey subKey = baseKey.OpenSubKey(subKeyPath))
             {
                 return subKey?.GetValue(valueName);
@@ -36,9 +31,9 @@ namespace Installer
         /// <summary>
         /// Creates the key when it does not exist.
         /// </summary>
-        public static void SetKeyValue(RegistryRoot root, string subKeyPath, string valueName, object value)
+        public static void SetKeyValue(RegistryHive root, string subKeyPath, string valueName, object value)
         {
-            using (RegistryKey baseKey = RegistryKey.OpenBaseKey((RegistryHive)root, RegistryView.Default))
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(root, RegistryView.Default))
             using (RegistryKey subKey = baseKey.CreateSubKey(subKeyPath))
             {
                 subKey.SetValue(valueName, value);

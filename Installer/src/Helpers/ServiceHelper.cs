@@ -1,5 +1,6 @@
 using Installer.Helpers;
 using log4net;
+using Microsoft.Win32;
 using System;
 using System.Collections.Specialized;
 using System.Configuration.Install;
@@ -40,7 +41,7 @@ namespace Installer.Helpers
             {
                 // Writing only when the key exists keeps this from creating a Services key for a
                 // service that was never installed.
-                if (RegistryArbiter.SubKeyExists(RegistryRoot.LocalMachine, servicesKey) == false)
+                if (RegistryArbiter.SubKeyExists(RegistryHive.LocalMachine, servicesKey) == false)
                 {
                     log.ErrorFormat("Registry key cannot be accessed. May not exist. {0}.", servicesKey);
                     return;
@@ -48,7 +49,7 @@ namespace Installer.Helpers
 
                 // Takes effect the next time the service starts; a running service keeps its old
                 // executable until restarted.
-                RegistryArbiter.SetKeyValue(RegistryRoot.LocalMachine, servicesKey, "ImagePath", exePath);
+                RegistryArbiter.SetKeyValue(RegistryHive.LocalMachine, servicesKey, "ImagePath", exePath);
                 log.Info("Done.");
             }
             catch (Exception ex)
@@ -97,7 +98,7 @@ namespace Installer.Helpers
                 log.Info("UninstallServiceIfExist: Delete corresponding registry key.");
                 // Removes whatever is left under the service key after the uninstall; skipped when
                 // the key is already gone.
-                Utils.DeleteRegKeyTreeIfExists(RegistryRoot.LocalMachine, servicesKey + serviceName);
+                Utils.DeleteRegKeyTreeIfExists(RegistryHive.LocalMachine, servicesKey + serviceName);
             }
         }
 

@@ -7,9 +7,9 @@ namespace Installer.Helpers
         /// <summary>
         /// Deletes the key with everything under it; a missing key is a no-op.
         /// </summary>
-        public static void DeleteRegKeyTreeIfExists(RegistryRoot root, string subKeyPath)
+        public static void DeleteRegKeyTreeIfExists(RegistryHive root, string subKeyPath)
         {
-            using (RegistryKey baseKey = RegistryKey.OpenBaseKey((RegistryHive)root, RegistryView.Default))
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(root, RegistryView.Default))
             {
                 baseKey.DeleteSubKeyTree(subKeyPath, false);
             }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Management;
 using System.Reflection;
 using log4net;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 
 namespace Installer.Structs
@@ -58,11 +59,11 @@ namespace Installer.Structs
             bool ObtainDNSAddressAutomaticallyValue = true;
             try
             {
-                if (RegistryArbiter.SubKeyExists(RegistryRoot.LocalMachine, SubKeyPath))
+                if (RegistryArbiter.SubKeyExists(RegistryHive.LocalMachine, SubKeyPath))
                 {
                     // The cast assumes NameServer is stored as a string. Any other type throws and
                     // is caught below, leaving the result as true.
-                    string NameServer = (string)RegistryArbiter.GetKeyValue(RegistryRoot.LocalMachine, SubKeyPath, valueName);
+                    string NameServer = (string)RegistryArbiter.GetKeyValue(RegistryHive.LocalMachine, SubKeyPath, valueName);
                     log.Info("NameServer=" + NameServer);
                     // A non-empty NameServer value means DNS servers were entered statically for
                     // this interface.
