@@ -87,16 +87,15 @@ namespace Installer
             }
             else if (result == 2)
             {
-                throw new Exception(string.Format("The system already has the latest driver installed. No changes have been made."));
+                throw new Exception("The system already has the latest driver installed. No changes have been made.");
             }
         }
 
         private int RunProcess(string cmd, string args)
         {
-            string result = string.Empty;
             try
             {
-                using (System.Diagnostics.Process process = new System.Diagnostics.Process())
+                using (Process process = new Process())
                 {
                     process.StartInfo.UseShellExecute = false;
                     process.StartInfo.RedirectStandardOutput = true;
@@ -106,7 +105,7 @@ namespace Installer
                     process.Start();
                     // Output is read to the end before WaitForExit, so the helper cannot block on
                     // a full stdout pipe. The text itself is never used.
-                    result += process.StandardOutput.ReadToEnd();
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
 
                     return process.ExitCode;

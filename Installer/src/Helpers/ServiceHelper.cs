@@ -1,4 +1,3 @@
-using Installer.Helpers;
 using log4net;
 using Microsoft.Win32;
 using System;
@@ -79,12 +78,10 @@ namespace Installer.Helpers
             {
                 using (ServiceInstaller serviceInstaller = new ServiceInstaller())
                 {
+                    serviceInstaller.ServiceName = serviceName;
                     // No command line and no log file path are given, so the uninstall runs with
                     // an empty context.
-                    InstallContext installContext = new InstallContext();
-
-                    serviceInstaller.ServiceName = serviceName;
-                    serviceInstaller.Context = installContext;
+                    serviceInstaller.Context = new InstallContext();
 
                     // A null saved state is passed because no state from an earlier Install is
                     // kept here.
@@ -151,9 +148,8 @@ namespace Installer.Helpers
                     // The installer reads the executable path from the assemblypath context
                     // parameter, e.g. "/assemblypath=C:\Svc\app.exe".
                     string parameters = string.Format("/assemblypath={0}", exePath);
-                    string[] commandLineOptions = new string[1] { parameters };
 
-                    serviceInstaller.Context = new InstallContext(null, commandLineOptions);
+                    serviceInstaller.Context = new InstallContext(null, new string[] { parameters });
                     serviceInstaller.Install(new ListDictionary());
                 }
             }

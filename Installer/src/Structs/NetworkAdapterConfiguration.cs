@@ -44,7 +44,7 @@ namespace Installer.Structs
         /// </summary>
         public override string ToString()
         {
-            return Newtonsoft.Json.JsonConvert.SerializeObject(this);
+            return JsonConvert.SerializeObject(this);
         }
 
         public bool CheckIsObtainDnsServerAddressAutomatically()
@@ -89,7 +89,7 @@ namespace Installer.Structs
             // nothing is applied. A null MACAddress is always treated as a mismatch.
             if (MACAddress == null || !MACAddress.Equals((string)adapter["MACAddress"], StringComparison.OrdinalIgnoreCase))
             {
-                log.Error(String.Format("Cannot enable static TCP/IP addressing. Adapter address = {0}, config address = {1}", (string)adapter["MACAddress"], MACAddress));
+                log.Error(String.Format("Cannot enable static TCP/IP addressing. Adapter address = {0}, config address = {1}", adapter["MACAddress"], MACAddress));
                 return;
             }
 
@@ -125,7 +125,7 @@ namespace Installer.Structs
             }
             if (MACAddress == null || !MACAddress.Equals((string)adapter["MACAddress"], StringComparison.OrdinalIgnoreCase))
             {
-                log.Error(String.Format("Cannot set gatewyas. Adapter address = {0}, config address = {1}", (string)adapter["MACAddress"], MACAddress));
+                log.Error(String.Format("Cannot set gatewyas. Adapter address = {0}, config address = {1}", adapter["MACAddress"], MACAddress));
                 return;
             }
             if (DefaultIPGateway == null || DefaultIPGateway.Length == 0)
@@ -165,7 +165,7 @@ namespace Installer.Structs
             if (MACAddress == null || !MACAddress.Equals((string)adapter["MACAddress"], StringComparison.OrdinalIgnoreCase))
             {
                 log.Error(string.Format("Cannot set DNS server search order. Adapter address = {0}, config address = {1}",
-                    (string)adapter["MACAddress"], MACAddress));
+                    adapter["MACAddress"], MACAddress));
                 return;
             }
             ManagementBaseObject setDNSServerParams = adapter.GetMethodParameters("SetDNSServerSearchOrder");
@@ -173,7 +173,7 @@ namespace Installer.Structs
             // call is not checked or logged, unlike EnableStatic and SetGateways.
             setDNSServerParams["DNSServerSearchOrder"] = DNSServerSearchOrder;
             adapter.InvokeMethod("SetDNSServerSearchOrder", setDNSServerParams, null);
-            log.Info(String.Format("SetDNSServerSearchOrder done."));
+            log.Info("SetDNSServerSearchOrder done.");
         }
     }
 }
